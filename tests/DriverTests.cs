@@ -66,10 +66,11 @@ namespace GARRILIX.Plcsim.Tests
 			Set(1, 0, 0x02, 0x9C, 0x9C, 0x40, 0xFF, 0xFF, 0xFF, 0xFE, 0x40, 0x49, 0x0F, 0xDB, 0x24, 0x05, 0x06, 0x07, 0x08, 0x09, 0x12, 0x32);
 			Set(2, 2, 0x04, 0xD2);
 			Set(3, 16, 0x24, 0x13, 0x01);
+			Set(3, 24, 0x41);
 			m_reads = Start("1:M0.1:Boolean", "1:MB1:Byte", "1:MB1:SByte", "1:MW2:UInt16", "1:MW2:Int16", "1:MD4:UInt32", "1:MD4:Int32",
 				"1:MD8:Single", "1:MB12:DateTime", "2:MW2:UInt16", "1:MB20:Byte", "1:DB1.DBW0:Int16");
 			m_faults = Start("3:M0.3:Boolean", "3:MB1:SByte", "3:MW2:UInt16", "3:MD4:Single", "3:MB8:DateTime", "3:MB16:DateTime",
-				"4:MW2000:UInt16", "5:MW0:UInt16");
+				"3:MB24:Char", "3:MB25:Char", "4:MW2000:UInt16", "5:MW0:UInt16");
 			Until(() => this["1:M0.1:Boolean"].Quality == Quality.Good && this["2:MW2:UInt16"].Quality == Quality.Good
 				&& this["3:M0.3:Boolean"].Quality == Quality.Good && this["5:MW0:UInt16"].Quality == Quality.Good);
 		}
@@ -265,6 +266,7 @@ namespace GARRILIX.Plcsim.Tests
 			Assert.Equal(-2, Read("1:MD4:Int32"));
 			Assert.Equal(3.1415927f, Read("1:MD8:Single"));
 			Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9, 123), Read("1:MB12:DateTime"));
+			Assert.Equal('A', Read("3:MB24:Char"));
 		}
 
 		[Fact]
@@ -297,6 +299,8 @@ namespace GARRILIX.Plcsim.Tests
 			m_plant["3:MB8:DateTime"].Write(new DateTime(2024, 5, 6, 7, 8, 9));
 			Assert.Equal(new byte[] { 0x08, 0x9C, 0x9C, 0x40, 0x40, 0x49, 0x0F, 0xDB, 0x24, 0x05, 0x06, 0x07, 0x08, 0x09, 0x00, 0x02 },
 				Plant.Get(3, 0, 16));
+			m_plant["3:MB25:Char"].Write('B');
+			Assert.Equal(new byte[] { 0x41, 0x42 }, Plant.Get(3, 24, 2));
 		}
 
 		[Fact]

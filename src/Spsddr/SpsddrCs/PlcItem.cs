@@ -186,6 +186,10 @@ namespace GARRILIX.Plcsim
 				{
 					value = (sbyte)cacheArray[offset];
 				}
+				else if (t == typeof(char))
+				{
+					value = (char)cacheArray[offset];
+				}
 				else if (t == typeof(uint))
 				{
 					value = (uint)256*256*256*cacheArray[offset]
@@ -318,6 +322,10 @@ namespace GARRILIX.Plcsim
 					else if (t == typeof(sbyte))
 					{
 						result = (byte)(sbyte)value;
+					}
+					else if (t == typeof(char))
+					{
+						result = (byte)(char)value;
 					}
 					else if (t == typeof(ushort))
 					{
