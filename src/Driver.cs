@@ -25,22 +25,22 @@ namespace GARRILIX.Plcsim
             int min,
             int max)
         {
-            int num = 0;
+            int itemCount = 0;
             foreach(PlcItem item in itemList)
             {
-                if (item.IsValid && (num < Configuration.MaxItems))
+                if (item.IsValid && (itemCount < Configuration.MaxItems))
                 {
-                    num++;
-                    bool flag = false;
+                    itemCount++;
+                    bool added = false;
                     foreach(ProSim sim in this.m_plcList)
                     {
                         if (sim.AddItem(item))
                         {
-                            flag = true;
+                            added = true;
                             break;
                         }
                     }
-                    if (!flag)
+                    if (!added)
                     {
                         this.m_plcList.Add(new ProSim(item, min, max));
                     }

@@ -226,20 +226,20 @@ namespace GARRILIX.Plcsim
 				}
 				else if (t == typeof(DateTime))
 				{
-					int t1 = (cacheArray[offset] & 0xf) + ((cacheArray[offset] >> 4) & 0x0f) * 10;
-					if (t1 >= 90)
-						t1 += 1900;
+					int year = (cacheArray[offset] & 0xf) + ((cacheArray[offset] >> 4) & 0x0f) * 10;
+					if (year >= 90)
+						year += 1900;
 					else
-						t1 += 2000;
-					int t2 = (cacheArray[offset+1] & 0xf) + ((cacheArray[offset+1] >> 4) & 0x0f) * 10;
-					int t3 = (cacheArray[offset+2] & 0xf) + ((cacheArray[offset+2] >> 4) & 0x0f) * 10;
-					int t4 = (cacheArray[offset+3] & 0xf) + ((cacheArray[offset+3] >> 4) & 0x0f) * 10;
-					int t5 = (cacheArray[offset+4] & 0xf) + ((cacheArray[offset+4] >> 4) & 0x0f) * 10;
-					int t6 = (cacheArray[offset+5] & 0xf) + ((cacheArray[offset+5] >> 4) & 0x0f) * 10;
-					int t7 = ((cacheArray[offset+7] >> 4) & 0xf) + (cacheArray[offset+6] & 0xf) * 10 + ((cacheArray[offset+6] >> 4) & 0xf) * 100;
+						year += 2000;
+					int month = (cacheArray[offset+1] & 0xf) + ((cacheArray[offset+1] >> 4) & 0x0f) * 10;
+					int day = (cacheArray[offset+2] & 0xf) + ((cacheArray[offset+2] >> 4) & 0x0f) * 10;
+					int hour = (cacheArray[offset+3] & 0xf) + ((cacheArray[offset+3] >> 4) & 0x0f) * 10;
+					int minute = (cacheArray[offset+4] & 0xf) + ((cacheArray[offset+4] >> 4) & 0x0f) * 10;
+					int second = (cacheArray[offset+5] & 0xf) + ((cacheArray[offset+5] >> 4) & 0x0f) * 10;
+					int millisecond = ((cacheArray[offset+7] >> 4) & 0xf) + (cacheArray[offset+6] & 0xf) * 10 + ((cacheArray[offset+6] >> 4) & 0xf) * 100;
 					try
 					{
-						value = new DateTime(t1, t2, t3, t4, t5, t6, t7);
+						value = new DateTime(year, month, day, hour, minute, second, millisecond);
 					}
 					catch
 					{
@@ -277,26 +277,26 @@ namespace GARRILIX.Plcsim
 				Type t = m_dataType;
 				if (t == typeof(DateTime))
 				{
-					DateTime vt = (DateTime)value;
+					DateTime date = (DateTime)value;
 
 					int left = 0;
 					int right = 0;
 					IntPtr p = new IntPtr(&left);
-					int year = vt.Year % 100;     
+					int year = date.Year % 100;     
 					Marshal.WriteByte (p, 3, (byte)(((year / 10 & 0x0f) << 4) + (year % 10 & 0x0f)));
-					int month = vt.Month;
+					int month = date.Month;
 					Marshal.WriteByte (p, 2, (byte)(((month / 10 & 0x0f) << 4) + (month % 10 & 0x0f)));
-					int day = vt.Day;
+					int day = date.Day;
 					Marshal.WriteByte (p, 1, (byte)(((day / 10 & 0x0f) << 4) + (day % 10 & 0x0f)));
-					int hour = vt.Hour;
+					int hour = date.Hour;
 					Marshal.WriteByte (p, 0, (byte)(((hour / 10 & 0x0f) << 4) + (hour % 10 & 0x0f)));
 					p = new IntPtr(&right);
-					int minute = vt.Minute;
+					int minute = date.Minute;
 					Marshal.WriteByte (p, 3, (byte)(((minute / 10 & 0x0f) << 4) + (minute % 10 & 0x0f)));
-					int second = vt.Second;
+					int second = date.Second;
 					Marshal.WriteByte (p, 2, (byte)(((second / 10 & 0x0f) << 4) + (second % 10 & 0x0f)));
-					int dw = (int)vt.DayOfWeek + 1;
-					Marshal.WriteByte (p, 0, (byte)(dw % 10 & 0x0f));
+					int dayOfWeek = (int)date.DayOfWeek + 1;
+					Marshal.WriteByte (p, 0, (byte)(dayOfWeek % 10 & 0x0f));
 
 					if (m_areaType.Equals ('M'))
 					{
@@ -337,10 +337,10 @@ namespace GARRILIX.Plcsim
 					}
 					else if (t == typeof(float))
 					{
-						float vt = (float)value;
+						float f = (float)value;
 						int nResult = 0;
 
-						IntPtr p = new IntPtr(&vt);
+						IntPtr p = new IntPtr(&f);
 						nResult = Marshal.ReadInt32 (p);;
 
                         result = nResult;

@@ -199,22 +199,22 @@ namespace GARRILIX.Plcsim
 			{
 				// Word
 
-				ushort tempInt = (ushort)(short)result;
-				m_cacheArray[offset+1] = (byte)((tempInt) - (tempInt / 256 * 256));
-				tempInt /= 256;
-				m_cacheArray[offset] = (byte)((tempInt) - (tempInt / 256 * 256));
+				ushort word = (ushort)(short)result;
+				m_cacheArray[offset+1] = (byte)((word) - (word / 256 * 256));
+				word /= 256;
+				m_cacheArray[offset] = (byte)((word) - (word / 256 * 256));
 			}
 			else if (length == 4)
 			{
 				// DWord
-				uint Integer = (uint)(int)result;
-				m_cacheArray[offset+3] = (byte)((Integer) - (Integer / 256 * 256));
-				Integer /= 256;
-				m_cacheArray[offset+2] = (byte)((Integer) - (Integer / 256 * 256));
-				Integer /= 256;
-				m_cacheArray[offset+1] = (byte)((Integer) - (Integer / 256 * 256));
-				Integer /= 256;
-				m_cacheArray[offset] = (byte)((Integer) - (Integer / 256 * 256));
+				uint dword = (uint)(int)result;
+				m_cacheArray[offset+3] = (byte)((dword) - (dword / 256 * 256));
+				dword /= 256;
+				m_cacheArray[offset+2] = (byte)((dword) - (dword / 256 * 256));
+				dword /= 256;
+				m_cacheArray[offset+1] = (byte)((dword) - (dword / 256 * 256));
+				dword /= 256;
+				m_cacheArray[offset] = (byte)((dword) - (dword / 256 * 256));
 			}
 			return true;
 		}
