@@ -199,18 +199,18 @@ namespace GARRILIX.Plcsim
 				}
 				else if (t == typeof(int))
 				{
-					value = (int)256*256*256*cacheArray[offset]
-						+ (int)256*256*cacheArray[offset+1]
-						+ (int)256*cacheArray[offset+2]
-						+ (int)cacheArray[offset+3];
+					value = 256*256*256*cacheArray[offset]
+						+ 256*256*cacheArray[offset+1]
+						+ 256*cacheArray[offset+2]
+						+ cacheArray[offset+3];
 				}
 				else if (t == typeof(ushort))
 				{
-					value = (ushort)(256*(ushort)cacheArray[offset] + (ushort)cacheArray[offset+1]);
+					value = (ushort)(256*cacheArray[offset] + cacheArray[offset+1]);
 				}
 				else if (t == typeof(short))
 				{
-					value = (short)(256*(ushort)cacheArray[offset] + (ushort)cacheArray[offset+1]);
+					value = (short)(256*cacheArray[offset] + cacheArray[offset+1]);
 				}
 				else if (t == typeof(float))
 				{
@@ -338,12 +338,9 @@ namespace GARRILIX.Plcsim
 					else if (t == typeof(float))
 					{
 						float f = (float)value;
-						int nResult = 0;
 
 						IntPtr p = new IntPtr(&f);
-						nResult = Marshal.ReadInt32 (p);;
-
-                        result = nResult;
+						result = Marshal.ReadInt32 (p);
 					}
 					else
 					{
