@@ -298,14 +298,14 @@ namespace GARRILIX.Plcsim
 					int dayOfWeek = (int)date.DayOfWeek + 1;
 					Marshal.WriteByte (p, 0, (byte)(dayOfWeek % 10 & 0x0f));
 
-					if (m_areaType.Equals ('M'))
+					if (m_areaType.Equals (PlcAreaType.atMemory))
 					{
 						result = left;
 						m_parentRange.ParentPlc.WriteFlagValue (m_byteOffset, 0, ref result);
 						result = right;
 						m_parentRange.ParentPlc.WriteFlagValue (m_byteOffset + 4, 0, ref result);
 					}
-					else if (m_areaType.Equals ('D'))
+					else if (m_areaType.Equals (PlcAreaType.atDataBlock))
 					{
 						result = left;
 						m_parentRange.ParentPlc.WriteDataBlockValue (m_dataBlock, m_byteOffset, 0, ref result);
@@ -347,11 +347,11 @@ namespace GARRILIX.Plcsim
 						return;
 					}
 
-					if (m_areaType.Equals ('M'))
+					if (m_areaType.Equals (PlcAreaType.atMemory))
 					{
 						m_parentRange.ParentPlc.WriteFlagValue (m_byteOffset, m_bitOffset, ref result);
 					}
-					else if (m_areaType.Equals ('D'))
+					else if (m_areaType.Equals (PlcAreaType.atDataBlock))
 					{
 						m_parentRange.ParentPlc.WriteDataBlockValue (m_dataBlock, m_byteOffset, m_bitOffset, ref result);
 					}
@@ -362,11 +362,11 @@ namespace GARRILIX.Plcsim
 					for (int i = 0; i < array.Length; i++)
 					{
 						result = array[i];
-						if (m_areaType.Equals ('M'))
+						if (m_areaType.Equals (PlcAreaType.atMemory))
 						{
 							m_parentRange.ParentPlc.WriteFlagValue (m_byteOffset + i, 0, ref result);
 						}
-						else if (m_areaType.Equals ('D'))
+						else if (m_areaType.Equals (PlcAreaType.atDataBlock))
 						{
 							m_parentRange.ParentPlc.WriteDataBlockValue (m_dataBlock, m_byteOffset + i, 0, ref result);
 						}
@@ -458,7 +458,7 @@ namespace GARRILIX.Plcsim
 					m_areaType = PlcAreaType.FromString (matchPath.Groups["area"].Value);
 					if (m_areaType != null)
 					{
-						isValidAreaType = !((m_areaType.Equals ('D')) || (m_areaType.Equals ('I')) || (m_areaType.Equals ('Q')));
+						isValidAreaType = !((m_areaType.Equals (PlcAreaType.atDataBlock)) || (m_areaType.Equals (PlcAreaType.atInput)) || (m_areaType.Equals (PlcAreaType.atOutput)));
 					}
 					else
 					{
@@ -466,7 +466,7 @@ namespace GARRILIX.Plcsim
 					}
 				}
 
-				if (m_areaType.Equals ('D'))
+				if (m_areaType.Equals (PlcAreaType.atDataBlock))
 				{
 					if (matchPath.Groups["block"].Success)
 					{

@@ -87,7 +87,7 @@ namespace GARRILIX.Plcsim
 			if (item.AreaType.Equals (m_areaType) == false)
 				return false;
 
-			if (item.AreaType.Equals ('D'))
+			if (item.AreaType.Equals (PlcAreaType.atDataBlock))
 				if (item.DataBlock != m_dataBlock)
 					return false;
 
@@ -139,7 +139,7 @@ namespace GARRILIX.Plcsim
 					type = PointDataTypeConstants.SPS_FW_DWORD;
 				}
 
-				if (m_areaType.Equals ('M'))
+				if (m_areaType.Equals (PlcAreaType.atMemory))
 				{
 					if (plc.ReadFlagValue (m_byteOffset + bufferOffset, 0, type, ref result) == false)
 					{
@@ -147,7 +147,7 @@ namespace GARRILIX.Plcsim
 						break;
 					}
 				}
-                else if (m_areaType.Equals('D'))
+                else if (m_areaType.Equals (PlcAreaType.atDataBlock))
 				{
 					if (plc.ReadDataBlockValue (m_dataBlock, m_byteOffset + bufferOffset, 0, type, ref result) == false)
 					{
@@ -155,7 +155,7 @@ namespace GARRILIX.Plcsim
 						break;
 					}
 				}
-                else if (m_areaType.Equals('Q'))
+                else if (m_areaType.Equals (PlcAreaType.atOutput))
 				{
 					if (plc.ReadOutputPoint (m_byteOffset + bufferOffset, 0, type, ref result) == false)
 					{

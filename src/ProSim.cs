@@ -26,8 +26,8 @@ namespace GARRILIX.Plcsim
 		int m_prosimError = 0;
 		private S7ProSimClass m_prosim = null;
 		private PlcImage m_plcImage = null;
-		int m_updateMin = 10;
-		int m_updateMax = 1000;
+		int m_updateMin = Configuration.MinUpdateRate;
+		int m_updateMax = Configuration.MaxUpdateRate;
 
 		int m_instanceNumber = 0;
 
