@@ -5,23 +5,8 @@ namespace GARRILIX.Plcsim
 		public delegate void UpdateDeviceFromCacheEventHandler ( out Opc.Da.Quality quality, object value );
 		public delegate void UpdateCacheFromDeviceEventHandler ( out Opc.Da.Quality quality, out object value );
 
-		private UpdateDeviceFromCacheEventHandler UpdateDeviceFromCacheEvent;
-		private UpdateCacheFromDeviceEventHandler UpdateCacheFromDeviceEvent;
-        public event UpdateDeviceFromCacheEventHandler UpdateDeviceFromCache
-        {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add { UpdateDeviceFromCacheEvent += value; }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove { UpdateDeviceFromCacheEvent -= value; }
-        }
-
-        public event UpdateCacheFromDeviceEventHandler UpdateCacheFromDevice
-        {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add { UpdateCacheFromDeviceEvent += value; }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove { UpdateCacheFromDeviceEvent -= value; }
-        }
+		public event UpdateDeviceFromCacheEventHandler UpdateDeviceFromCache;
+		public event UpdateCacheFromDeviceEventHandler UpdateCacheFromDevice;
 
 		private bool m_subscribed;
 		public bool Subscribed
@@ -38,16 +23,16 @@ namespace GARRILIX.Plcsim
 
 		public void SubscribeUpdate (IDeviceDriverUpdater updater)
 		{
-			UpdateDeviceFromCacheEvent += new UpdateDeviceFromCacheEventHandler (updater.UpdateDeviceFromCache);
-			UpdateCacheFromDeviceEvent += new UpdateCacheFromDeviceEventHandler (updater.UpdateCacheFromDevice);
+			UpdateDeviceFromCache += new UpdateDeviceFromCacheEventHandler (updater.UpdateDeviceFromCache);
+			UpdateCacheFromDevice += new UpdateCacheFromDeviceEventHandler (updater.UpdateCacheFromDevice);
 			m_subscribed = true;
 		}
 
 		protected void OnUpdateDeviceFromCache (out Opc.Da.Quality quality, object value)
 		{
 			quality = Opc.Da.Quality.Bad_ConfigurationError;
-            if ( null != UpdateDeviceFromCacheEvent ) {
-			    UpdateDeviceFromCacheEvent ( out quality, value );
+            if ( null != UpdateDeviceFromCache ) {
+			    UpdateDeviceFromCache ( out quality, value );
             }
 		}
 
@@ -55,8 +40,8 @@ namespace GARRILIX.Plcsim
 		{
 			quality = Opc.Da.Quality.Bad_ConfigurationError;
 			value = null;
-            if ( null != UpdateCacheFromDeviceEvent ) {
-			    UpdateCacheFromDeviceEvent ( out quality, out value );
+            if ( null != UpdateCacheFromDevice ) {
+			    UpdateCacheFromDevice ( out quality, out value );
             }
 		}
 	}
